@@ -1,6 +1,8 @@
 using System;
 using System.Runtime.InteropServices;
 
+[assembly: System.Reflection.AssemblyVersion(AlroNix.ultVersion.strAssemblyVersion)]
+
 namespace AlroNix
 {
     [ComVisibleAttribute(false)]

@@ -121,7 +121,7 @@ namespace QuameVex
 		{
 			LastError = "";
 			BaseDBIO db;
-			string[] Tables = new string[] {"RENSATIXRULES","RULES","ALIASES"};
+			string[] Tables = new string[] {"RENSATIXRULES","RULES","ALIASES","UNRULYEVENTS"};
 			bool rtvalue = false;
 			
 			db = new BaseDBIO();
