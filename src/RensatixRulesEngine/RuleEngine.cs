@@ -108,7 +108,7 @@ namespace RensatixRulesEngine
 		/// <summary>
 		/// TRUE when any rule is, else ERROR when one errs, else FALSE.
 		/// </summary>
-		public RULES_STATUSTYPES EvalRuleSet(RulesetClass RuleSet, bool ExecuteActions)
+		RULES_STATUSTYPES EvalRuleSet(RulesetClass RuleSet, bool ExecuteActions)
 		{
 			RULES_STATUSTYPES Status = RULES_STATUSTYPES.FALSE;
 			foreach (RuleClass Rule in RuleSet.Rules)
