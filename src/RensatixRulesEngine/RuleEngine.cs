@@ -18,7 +18,7 @@ namespace RensatixRulesEngine
 		public RuleProjectClass CurrentRuleProject;
 		public RuleProjectClass GlobalRuleProject;
 		public RuleSetEvaluateInfo EvaluateInfo = new RuleSetEvaluateInfo();
-		AliasIO io;
+		ArrayList Aliases;
 
 		public object AliasTOValue(AliasClass Alias)
 		{
@@ -63,14 +63,16 @@ namespace RensatixRulesEngine
 		{
 			try
 			{
-				if (io == null)
+				if (Aliases == null)
 				{
-					io = new AliasIO();
+					AliasIO io = new AliasIO();
 					io.ConnectToRensatixDB();
+					Aliases = io.FindAliases("PROCESSNAME = @0", ProcessName);
+					io.Close();
 				}
 				DataTable dt = new DataTable();
 				ArrayList Values = new ArrayList();
-				foreach (AliasClass Alias in io.FindAliases("PROCESSNAME = @0", ProcessName))
+				foreach (AliasClass Alias in Aliases)
 				{
 					if (Alias.IsAction()) continue;
 					object Value = AliasTOValue(Alias);
@@ -175,7 +177,6 @@ namespace RensatixRulesEngine
 
 		public void Dispose()
 		{
-			if (io != null) io.Close();
 		}
 	}
 }
