@@ -144,7 +144,6 @@ namespace QuameVex
 								rtvalue = AddActions(ref LastError);
 								if (rtvalue == false)
 								{
-									LastError = db.GetLastError();
 									break;
 								}
 							}
@@ -164,7 +163,6 @@ namespace QuameVex
 								rtvalue = AddActions(ref LastError);
 								if (rtvalue == false)
 								{
-									LastError = db.GetLastError();
 									break;
 								}
 							
@@ -216,6 +214,7 @@ namespace QuameVex
 			if (rtflag == false)
 			{
 				LastError = io.GetLastError();
+				io.Close ();
 				return rtflag;
 			}
 			
@@ -234,6 +233,7 @@ namespace QuameVex
 			if (rtflag == false)
 			{
 				LastError = io.GetLastError();
+				io.Close ();
 				return rtflag;
 			}
 			
@@ -252,6 +252,7 @@ namespace QuameVex
 			if (rtflag == false)
 			{
 				LastError = io.GetLastError();
+				io.Close ();
 				return rtflag;
 			}
 			
@@ -266,6 +267,7 @@ namespace QuameVex
 			if (rtflag == false)
 			{
 				LastError = io.GetLastError();
+				io.Close ();
 				return rtflag;
 			}
 
@@ -280,6 +282,7 @@ namespace QuameVex
 			if (rtflag == false)
 			{
 				LastError = io.GetLastError();
+				io.Close ();
 				return rtflag;
 			}
 
@@ -303,6 +306,7 @@ namespace QuameVex
 			if (rtflag == false)
 			{
 				LastError = io.GetLastError();
+				io.Close ();
 				return rtflag;
 			}
 
@@ -331,6 +335,7 @@ namespace QuameVex
 			if (rtflag == false)
 			{
 				LastError = io.GetLastError();
+				io.Close ();
 				return rtflag;
 			}
 			io.Close (); 
@@ -451,7 +456,7 @@ namespace QuameVex
 				return false;
 			}
 			
-			bool rtvalue = false;
+			bool rtvalue = true;
 			
 			io = new AliasIO ();
 			if (io.ConnectToRensatixDB() == false)
@@ -461,7 +466,7 @@ namespace QuameVex
 
 			for (int i = 0; i < Aliases.Count; i++)
 			{
-				rtvalue = io.SaveAlias ((AliasClass) Aliases[i]);
+				rtvalue = io.SaveAlias ((AliasClass) Aliases[i]) & rtvalue;
 			}
 			io.Close ();
 			
@@ -555,6 +560,10 @@ namespace QuameVex
 					{
 						rtList.Add ("**");
 					}
+				}
+				else
+				{
+					rtList.Add ("<Invalid>");
 				}
 			}
 		
@@ -741,6 +750,7 @@ namespace QuameVex
 			else
 			{
 				io.Close ();
+				re.Dispose ();
 				return false;
 			}
 			io.Close ();

@@ -151,7 +151,7 @@ namespace QuameVex.Tests
 			Save(Alias("Date", RULES_ALIASTYPES.CONSTANT, "2020-01-02", Date));
 			ArrayList IDs = new ArrayList { "Const", "Var", "Hidden", "NoDate", "Date", "Unknown" };
 			ArrayList Values = List(service.GetAliasValues("Order", Incident, HelperClass.ArrayList_TO_Bytes(ref IDs), ref LastError));
-			Assert.Equal(new object[] { "abc", "100", "**", "<Invalid>", new DateTime(2020, 1, 2).ToString() }, Values.ToArray());
+			Assert.Equal(new object[] { "abc", "100", "**", "<Invalid>", new DateTime(2020, 1, 2).ToString(), "<Invalid>" }, Values.ToArray());
 		}
 
 		[Fact]
