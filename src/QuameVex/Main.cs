@@ -319,9 +319,8 @@ namespace QuameVex
 			alias.Type = (int)RULES_ALIASTYPES.ACTION_SETRECIPIENT;
 			
 			arg = new ArgumentClass();
-			int iOverloadStub = 0;
 			arg.Name = "Type";
-			arg.TheType = iOverloadStub.GetType();
+			arg.TheType = typeof(int);
 			arg.Value = RULES_RECIPIENTTYPES.USER;
 			
 			alias.Args.Add(arg);
