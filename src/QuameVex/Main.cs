@@ -698,11 +698,11 @@ namespace QuameVex
 
 			Event = new UnRulyEvent ();
 
-			int iInc = RuleSetName.IndexOf(":",0,RuleSetName.Length);
-			string strTempInc = RuleSetName.Substring(iInc+1,RuleSetName.Length - iInc -1 );
-			int Inc = Convert.ToInt32(strTempInc);
+			int iColon = RuleSetName.IndexOf(":",0,RuleSetName.Length);
+			string strEventType = RuleSetName.Substring(iColon+1,RuleSetName.Length - iColon -1 );
+			int EventType = Convert.ToInt32(strEventType);
 			
-			if (io.FindEvent(EventID,Inc,ref Event))
+			if (io.FindEvent(EventID,EventType,ref Event))
 			{
 				re.TaskId = Event.TaskId;
 				re.EventType = Event.Type;
